@@ -51,7 +51,7 @@ namespace Serial2LANProxy
                     FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 lstLogFileContent.Items.Clear();
                 string line = log.ReadLine();
-                while (!String.IsNullOrEmpty(line))
+                while (line != null)
                 {
                     lstLogFileContent.Items.Add(line);
                     line = log.ReadLine();
@@ -86,7 +86,7 @@ namespace Serial2LANProxy
                     StreamReader log = new StreamReader(new FileStream(fi.FullName,
                         FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                     string line = log.ReadLine();
-                    while (!String.IsNullOrEmpty(line))
+                    while (line != null)
                     {
                         sw.WriteLine(line);
                         line = log.ReadLine();

@@ -113,6 +113,7 @@ namespace Serial2LANProxy.Tests
             using (Tray tray = new Tray())
             {
                 tray.Start();
+                File.WriteAllText(Path.Combine(Tray.LogDirectory, "LG20000101.LOG"), "first\n\nafter an empty line\n");
                 tray.Click("mnuSupport");
                 frmSupport dialog = Tray.Open<frmSupport>();
                 ListBox files = Tray.Field<ListBox>(dialog, "lstLogFiles");
@@ -120,6 +121,8 @@ namespace Serial2LANProxy.Tests
                 Tray.Until(() => files.Items.Contains(Path.GetFileName(Tray.LogFile)), "the day log in the list");
                 dialog.Invoke(new MethodInvoker(() => files.SelectedItem = Path.GetFileName(Tray.LogFile)));
                 Assert.Contains(lines.Items.Cast<string>(), line => line.EndsWith(" Serial2LANProxy started"));
+                dialog.Invoke(new MethodInvoker(() => files.SelectedItem = "LG20000101.LOG"));
+                Assert.Equal(new[] { "first", "", "after an empty line" }, lines.Items.Cast<string>());
                 dialog.Invoke(new MethodInvoker(dialog.Close));
                 Tray.Until(() => dialog.IsDisposed, "the dialog to close");
             }
@@ -136,6 +139,7 @@ namespace Serial2LANProxy.Tests
                 {
                     tray.Set("SupportEmail", "support@example.com", "ClientEmail", "client@example.com", "EmailServer", "127.0.0.1");
                     tray.Start();
+                    File.WriteAllText(Path.Combine(Tray.LogDirectory, "LG20000101.LOG"), "first\n\nafter an empty line\n");
                     Tray.Until(() => Directory.Exists(Path.Combine(sMailDir, "new")), "aiosmtpd");
                     tray.Click("mnuSupport");
                     frmSupport dialog = Tray.Open<frmSupport>();
@@ -149,7 +153,11 @@ namespace Serial2LANProxy.Tests
                     Assert.Contains("X-RcptTo: support@example.com", sMail);
                     string sZip = Regex.Match(sMail, @"Content-Disposition: attachment.*?\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value;
                     using (StreamReader zip = new StreamReader(new GZipStream(new MemoryStream(Convert.FromBase64String(sZip)), CompressionMode.Decompress)))
-                        Assert.Contains(" Serial2LANProxy started", zip.ReadToEnd());
+                    {
+                        string sLogs = zip.ReadToEnd();
+                        Assert.Contains(" Serial2LANProxy started", sLogs);
+                        Assert.Contains("first" + Environment.NewLine + Environment.NewLine + "after an empty line", sLogs);
+                    }
                 }
             }
             finally
