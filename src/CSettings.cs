@@ -7,6 +7,8 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 
 namespace Serial2LANProxy
@@ -84,7 +86,9 @@ namespace Serial2LANProxy
                     rkDefaultSubKey.SetValue("ProxyServerPort", m_nProxyServerPort);
                     rkDefaultSubKey.SetValue("UseProxyAuthentication", m_bUseProxyAuthentication);
                     rkDefaultSubKey.SetValue("ProxyServerUsername", m_sProxyServerUsername);
-                    rkDefaultSubKey.SetValue("ProxyServerPassword", m_sProxyServerPassword);
+                    // The password is kept encrypted for this machine (DPAPI), not as text.
+                    rkDefaultSubKey.SetValue("ProxyServerPassword", Convert.ToBase64String(ProtectedData.Protect(
+                        Encoding.UTF8.GetBytes(m_sProxyServerPassword), null, DataProtectionScope.LocalMachine)));
 
                     return true;
                 }
@@ -168,6 +172,18 @@ namespace Serial2LANProxy
                     m_sProxyServerUsername  = (vValue != null ? vValue.ToString() : "");
                     vValue = rkDefaultSubKey.GetValue("ProxyServerPassword");
                     m_sProxyServerPassword  = (vValue != null ? vValue.ToString() : "");
+                    try
+                    {
+                        m_sProxyServerPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                            Convert.FromBase64String(m_sProxyServerPassword), null, DataProtectionScope.LocalMachine));
+                    }
+                    catch (FormatException)
+                    {
+                        // Not encrypted: a password saved as text before; Save() encrypts it.
+                    }
+                    catch (CryptographicException)
+                    {
+                    }
 
                 }
                 

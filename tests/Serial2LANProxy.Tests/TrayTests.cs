@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -86,6 +87,7 @@ namespace Serial2LANProxy.Tests
             {
                 tray.Pty("/dev/ttyUSB90");
                 tray.Pty("/dev/ttyUSB91");
+                tray.Set("ProxyServerPassword", "secret");
                 tray.Start();
                 tray.Click("mnuPorts");
                 frmMultiport dialog = Tray.Open<frmMultiport>();
@@ -104,6 +106,9 @@ namespace Serial2LANProxy.Tests
                 dialog.BeginInvoke(new MethodInvoker(ok.PerformClick));
                 Tray.WaitLog("/dev/ttyUSB90 could not be opened: Invalid Serial Port");
                 Assert.Equal("/dev/ttyUSB90", Tray.Setting("SerialPort"));
+                Assert.DoesNotContain("secret", (string)Tray.Setting("ProxyServerPassword"));
+                typeof(CSettings).GetField("m_bLoaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                Assert.Equal("secret", CSettings.ProxyServerPassword);
             }
         }
 
