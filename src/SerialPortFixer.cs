@@ -139,6 +139,7 @@ namespace Serial2LANProxy
         private uint m_iID;
         private frmSystemTray m_Parent;
         private delegate void ReceivedBytesCallback(uint iID);
+        private delegate void ReceiveErrorCallback(uint iID, string sError);
         private string m_sPortName;
         SafeFileHandle m_Handle = null;
         Thread rxThread = null;        
@@ -255,6 +256,7 @@ namespace Serial2LANProxy
         {
             const int bufferSize = 1;
             byte[] buffer = new byte[bufferSize];
+            GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);   // A pending read fills it after ReadFile returns
             uint numBytesRead = 0;
             bool firstTime = true;
             AutoResetEvent waitEvent = new AutoResetEvent(false);
@@ -404,7 +406,7 @@ namespace Serial2LANProxy
                         }
                     }
                 }
-                catch (System.Exception)
+                catch (System.Exception ex)
                 {
                     try
                     {
@@ -421,6 +423,14 @@ namespace Serial2LANProxy
                     if (lpEvtMask != IntPtr.Zero)
                     {
                         Marshal.FreeHGlobal(lpEvtMask); // Free the allocated memory now that we are done with it
+                    }
+                    bufferHandle.Free();
+                    if (!(ex is ThreadAbortException))
+                    {
+                        // An error, not Close(), ended the thread: the port is closed, tell the parent why
+                        this.IsOpen = false;
+                        m_Handle.Close();
+                        m_Parent.BeginInvoke(new ReceiveErrorCallback(m_Parent.ReceiveError), this.m_iID, ex.Message);
                     }
                 }                
                 

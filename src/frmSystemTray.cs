@@ -230,6 +230,17 @@ namespace Serial2LANProxy
         }
 
         /********************************************************************\
+         * Method:      ReceiveError
+         * 
+         * Purpose:     Called by the receive thread of port iID, through
+         *              BeginInvoke, when an error closed the port.
+        \********************************************************************/
+        public void ReceiveError(uint iID, string sError)
+        {
+            Notify(m_Ports[iID].PortName + " closed: " + sError);
+        }
+
+        /********************************************************************\
          * Property:    SerialBaud          Write-Only
          * 
          * Purpose:     Each open port takes the new baud rate and reopens.

@@ -7,8 +7,9 @@
  *  folder named by the environment variable KERNEL32_COMDIR; nothing else
  *  is ever opened. Mono cannot signal the OVERLAPPED event, so waits and
  *  reads work synchronously. Mono never hands the handle's close to this
- *  library: CancelIo, which SerialPortFixer calls before each close, ends
- *  the pending wait and closes the tty.
+ *  library: CancelIo, which SerialPortFixer calls before each close, closes
+ *  the tty and leaves the wait pending, as CancelIo from another thread
+ *  leaves it on Windows, until Close() aborts the receive thread.
 \***************************************************************************/
 #include <ctype.h>
 #include <errno.h>
@@ -25,6 +26,7 @@
 #define INVALID_HANDLE_VALUE ((void *)(intptr_t)-1)
 #define FILE_TYPE_CHAR  0x0002
 #define EV_RXCHAR       0x0001
+#define ERROR_IO_PENDING 997
 #define MS_CTS_ON       0x0010
 #define MS_DSR_ON       0x0020
 #define MS_RING_ON      0x0040
@@ -174,12 +176,17 @@ int WaitCommEvent(COMPORT *port, uint32_t *mask, void *overlapped)
 {
     struct pollfd fds[2] = { { port->fd, POLLIN, 0 }, { port->cancel[0], POLLIN, 0 } };
 
-    // Block until input is there, or CancelIo was called on this handle
+    // Block until input is there, the tty's peer is gone, or CancelIo was called on this handle
     while (port->fd >= 0 && poll(fds, 2, -1) < 0 && errno == EINTR)
         ;
-    if (port->fd < 0 || fds[1].revents || !(fds[0].revents & POLLIN))
+    if (port->fd < 0 || fds[1].revents)
     {
-        errno = ECANCELED;
+        errno = ERROR_IO_PENDING;
+        return 0;
+    }
+    if (!(fds[0].revents & POLLIN))
+    {
+        errno = EIO;
         return 0;
     }
     *mask = EV_RXCHAR;

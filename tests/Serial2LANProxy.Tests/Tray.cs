@@ -157,7 +157,8 @@ namespace Serial2LANProxy.Tests
                 m_Thread.Join(10000);
             }
             foreach (Process p in m_Ptys)
-                p.Kill();
+                if (!p.HasExited)
+                    p.Kill();
             foreach (string sLink in m_Links)
                 File.Delete(sLink);
             Registry.LocalMachine.DeleteSubKeyTree(SettingsKey, false);

@@ -26,7 +26,7 @@ namespace Serial2LANProxy.Tests
         }
 
         [Fact]
-        public void DataOnEachPortIsLoggedUnderItsNameAndAMissingPortIsLogged()
+        public void DataOnEachPortIsLoggedUnderItsNameAndAMissingOrFailingPortIsLogged()
         {
             using (Tray tray = new Tray())
             {
@@ -40,6 +40,9 @@ namespace Serial2LANProxy.Tests
                 Assert.DoesNotContain("Data received on COM3", Tray.Log());
                 tray.Send("COM3");
                 Tray.WaitLog("Data received on COM3");
+                Tray.Run("pkill", "-f link=" + Path.Combine(tray.ComDir, "COM4") + ",");
+                Tray.WaitLog("COM4 closed: IO Error");
+                Assert.False(Tray.Field<SerialPortFixer[]>(tray.Form, "m_Ports")[2].IsOpen);
             }
         }
 
