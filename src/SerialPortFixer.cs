@@ -301,7 +301,7 @@ namespace Serial2LANProxy
                             }
                         }
                         eventMask = (uint)Marshal.ReadInt32(lpEvtMask);
-                        if ((eventMask & 0x80) != 0)
+                        if ((eventMask & EV_ERR) != 0)
                         {
                             uint errors = 0;
                             if (ClearCommError(this.m_Handle, out errors, IntPtr.Zero))
@@ -353,7 +353,7 @@ namespace Serial2LANProxy
                             }
                         }
 
-                        if ((eventMask & 0x01) > 0)
+                        if ((eventMask & EV_RXCHAR) > 0)
                         {
                             do
                             {
@@ -378,7 +378,7 @@ namespace Serial2LANProxy
                                 }
                             } while (numBytesRead > 0);
                         }
-                        if ((eventMask & 0x04) > 0)
+                        if ((eventMask & EV_TXEMPTY) > 0)
                         {
                             lock (empty)
                             {
@@ -386,17 +386,17 @@ namespace Serial2LANProxy
                             }
                         }
                         
-                        uint nullEvent = 0;
-                        if ((eventMask & 0x0008) != 0)
-                            nullEvent |= MS_CTS_ON;
-                        if ((eventMask & 0x0010) != 0)
-                            nullEvent |= MS_DSR_ON;
-                        if ((eventMask & 0x0020) != 0)
-                            nullEvent |= 128;
-                        if ((eventMask & 0x0100) != 0)
-                            nullEvent |= EV_BREAK;
+                        uint modemEvents = 0;
+                        if ((eventMask & EV_CTS) != 0)
+                            modemEvents |= MS_CTS_ON;
+                        if ((eventMask & EV_DSR) != 0)
+                            modemEvents |= MS_DSR_ON;
+                        if ((eventMask & EV_RLSD) != 0)
+                            modemEvents |= MS_RLSD_ON;
+                        if ((eventMask & EV_RING) != 0)
+                            modemEvents |= MS_RING_ON;
 
-                        if (nullEvent != 0)
+                        if (modemEvents != 0)
                         {
                             uint dw;
                             if (!GetCommModemStatus(this.m_Handle, out dw))
