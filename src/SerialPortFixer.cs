@@ -267,7 +267,7 @@ namespace Serial2LANProxy
                 IntPtr lpEvtMask;
                 uint eventMask = 0;
                 const uint mask = EV_RXCHAR | EV_TXEMPTY | EV_CTS | EV_DSR | EV_RLSD | EV_BREAK | EV_ERR | EV_RING;
-                lpEvtMask = Marshal.AllocHGlobal(Marshal.SizeOf(numBytesRead));
+                lpEvtMask = Marshal.AllocHGlobal(Marshal.SizeOf(eventMask));
                 overlappedPtr = Marshal.AllocHGlobal(Marshal.SizeOf(overlapped));
                 overlapped.Offset = 0;
                 overlapped.OffsetHigh = 0;
@@ -372,8 +372,7 @@ namespace Serial2LANProxy
                                 }
                                 if (numBytesRead == 1)
                                 {
-                                    ReceivedBytesCallback cb = new ReceivedBytesCallback(m_Parent.ReceivedBytes);
-                                    m_Parent.Invoke(cb, this.m_iID);
+                                    m_Parent.Invoke(new ReceivedBytesCallback(m_Parent.ReceivedBytes), this.m_iID);
                                     break;
                                 }
                             } while (numBytesRead > 0);
